@@ -28,6 +28,17 @@ namespace test.Tests
         }
 
         [Fact]
+        public async Task Logout_RemovesTheToken_ThenItIsNotFound()
+        {
+            var client = As((await Login("admin", "admin")).Value<string>("access_token"));
+            Assert.True((await client.GetAsync("api/checkUser")).IsSuccessStatusCode);
+            Assert.Equal("Logged out", (await Get(client, "api/logout"))["result"]);
+            var again = await client.GetAsync("api/logout");
+            Assert.Equal(400, (int)again.StatusCode);
+            Assert.Equal("\"token not found\"", await again.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
         public async Task Register_AnswersTheFirstPasswordThatLogsIn_AndListsFieldErrors()
         {
             var result = await Post(Admin, "api/register", new { username = "reg1", email = "reg1@x", roles = new[] { new { Role = "LicenseViewer" } } });

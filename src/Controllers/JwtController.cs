@@ -179,7 +179,7 @@ namespace test.Controllers
             {
                 StringValues oAuth2Token;
                 HttpContext.Request.Headers.TryGetValue("Authorization", out oAuth2Token);
-                if (_appState.removeUser((string)oAuth2Token))
+                if (_appState.removeUser(((string)oAuth2Token).Substring(7)))
                 {
                     var ret = new { status = "ok", result = "Logged out" };
                     string r = JsonConvert.SerializeObject(ret, _serializerSettings);
