@@ -25,11 +25,13 @@ namespace System.Data.SqlClient
             CreateFunction("DATEDIFF", (string unit, string from, string to) => (long)(Parse(to) - Parse(from)).TotalSeconds);
             lock (schemaLock)
             {
-                if (new SqlCommand("SELECT COUNT(*) FROM sqlite_master", this).ExecuteScalar() is long n && n > 0) return;
+                using (var count = new SqlCommand("SELECT COUNT(*) FROM sqlite_master", this))
+                    if (count.ExecuteScalar() is long n && n > 0) return;
                 var schema = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Database", "schema.sql"));
                 using var tran = BeginTransaction();
                 foreach (var batch in Regex.Split(schema, @"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase))
-                    if (batch.Trim().Length > 0) new SqlCommand(batch, this) { Transaction = tran }.ExecuteNonQuery();
+                    if (batch.Trim().Length > 0)
+                        using (var command = new SqlCommand(batch, this) { Transaction = tran }) command.ExecuteNonQuery();
                 tran.Commit();
             }
         }
@@ -74,8 +76,9 @@ namespace System.Data.SqlClient
         {
             if (commandType == CommandType.StoredProcedure)
             {
-                sql = new SqliteCommand("SELECT Body FROM __Procedures WHERE Name = @name", Connection, Transaction) { Parameters = { new SqliteParameter("@name", sql) } }.ExecuteScalar() as string
-                    ?? throw new SqlException("Could not find stored procedure '" + sql + "'.", 2812);
+                using var lookup = new SqliteCommand("SELECT Body FROM __Procedures WHERE Name = @name", Connection, Transaction);
+                lookup.Parameters.AddWithValue("@name", sql);
+                sql = lookup.ExecuteScalar() as string ?? throw new SqlException("Could not find stored procedure '" + sql + "'.", 2812);
                 foreach (Match m in Regex.Matches(sql, @"@\w+"))
                     if (Find(m.Value.Substring(1)) == null) Parameters.AddWithValue(m.Value, DBNull.Value);
             }
