@@ -25,9 +25,8 @@ namespace test.Options
             {
                 return "401: Unauthorized";
             }
-            // Drops the first seven characters, the "Bearer " prefix. A non-empty value shorter
-            // than seven characters throws ArgumentOutOfRangeException.
-            token = token.Substring(7);
+            // Drops the first seven characters, the "Bearer " prefix; a shorter value leaves nothing.
+            token = token.Length > 7 ? token.Substring(7) : string.Empty;
 
             SecurityToken validatedToken;
             JwtSecurityTokenHandler handler = new JwtSecurityTokenHandler();
