@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.IO;
@@ -58,11 +59,12 @@ namespace test.Tests
         /// <summary>Registers a user with one role through api/register and logs in with the first password.</summary>
         protected async Task<HttpClient> NewUser(string username, string role)
         {
-            await Post(Admin, "api/register", new { username, email = username + "@x", roles = new[] { new { Role = role } } });
+            FirstPasswords[username] = (string)(await Post(Admin, "api/register", new { username, email = username + "@x", roles = new[] { new { Role = role } } }))["result"];
             return As((await Login(username, FirstPassword(username))).Value<string>("access_token"));
         }
 
-        protected static string FirstPassword(string username) => username + DateTime.Today.ToString("MMdd");
+        static readonly ConcurrentDictionary<string, string> FirstPasswords = new();
+        protected static string FirstPassword(string username) => FirstPasswords[username];
 
         protected async Task<string> NewClient(string pan, string name)
             => (await Post(Admin, "api/SaveClient", new { Pan = pan, CName = name, CAddress = "Road 1", Email = "c@x", Mobile = "9800000000", Alias = name.ToLower(), Branches = 2, Terminals = 3, ConcurrentUsers = 1, LicenseExpiryDate = DateTime.Today.AddYears(1) })).Value<string>("result");

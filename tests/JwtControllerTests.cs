@@ -1,5 +1,7 @@
+using System;
 using System.Linq;
 using System.Threading.Tasks;
+using test.Options;
 using Xunit;
 
 namespace test.Tests
@@ -16,6 +18,10 @@ namespace test.Tests
             Assert.Equal("Username/Password is not valid", (await Login("admin", "wrong"))["message"]);
             Assert.StartsWith("This version of DbConfig Client is no longer supported", (string)(await Login("admin", "admin", "DbConfig Client/1.0"))["message"]);
             Assert.NotNull((await Login("admin", "admin", "DbConfig Client/2.0"))["access_token"]);
+            Sql<int>("INSERT INTO UserProfiles (UNAME, [PASSWORD], EMAIL) VALUES ('noemail', 'pw', NULL)");
+            var failed = await Login("noemail", "pw");
+            Assert.Null(failed["access_token"]);
+            Assert.Equal("error", failed["status"]);
         }
 
         [Fact]
@@ -36,14 +42,18 @@ namespace test.Tests
             var again = await client.GetAsync("api/logout");
             Assert.Equal(400, (int)again.StatusCode);
             Assert.Equal("\"token not found\"", await again.Content.ReadAsStringAsync());
+            var store = (AppState)Factory.Services.GetService(typeof(AppState));
+            var tokens = Enumerable.Range(0, 200000).Select(i => "concurrent" + i).ToArray();
+            Parallel.ForEach(tokens, token => store.setUser(token, "admin", "admin", 2, DateTime.UtcNow, null));
+            Assert.Equal(tokens.Length, tokens.AsParallel().Count(store.removeUser));
         }
 
         [Fact]
         public async Task Register_AnswersTheFirstPasswordThatLogsIn_AndListsFieldErrors()
         {
-            var result = await Post(Admin, "api/register", new { username = "reg1", email = "reg1@x", roles = new[] { new { Role = "LicenseViewer" } } });
-            Assert.Equal(FirstPassword("reg1"), result["result"]);
-            Assert.NotNull((await Login("reg1", FirstPassword("reg1")))["access_token"]);
+            var first = (string)(await Post(Admin, "api/register", new { username = "reg1", email = "reg1@x", roles = new[] { new { Role = "LicenseViewer" } } }))["result"];
+            Assert.NotEqual("reg1" + DateTime.Today.ToString("MMdd"), first);
+            Assert.NotNull((await Login("reg1", first))["access_token"]);
             var error = (await Post(Admin, "api/register", new { username = "reg2", roles = new object[0] }))["error"].Single();
             Assert.Equal("email", error["FieldName"]);
         }
@@ -76,6 +86,7 @@ namespace test.Tests
             var client = await NewUser("rst1", "LicenseViewer");
             await Post(client, "api/changePassword", new { OldPassword = FirstPassword("rst1"), NewPassword = "forgotten" });
             var temp = (string)(await Get(Admin, "api/resetPassword/rst1"))["result"];
+            Assert.NotEqual("rst1" + DateTime.Today.ToString("MMdd"), temp);
             Assert.NotNull((await Login("rst1", temp))["access_token"]);
         }
 

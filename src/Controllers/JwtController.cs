@@ -136,9 +136,9 @@ namespace test.Controllers
                     signingCredentials: credentials);
                 return new JwtSecurityTokenHandler().WriteToken(token);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                return ex.Message;
+                throw;
             }
         }
 
@@ -228,7 +228,7 @@ namespace test.Controllers
                     conn.Open();
                     using (var tran = conn.BeginTransaction())
                     {
-                        user.Password = user.username + DateTime.Today.Month.ToString().PadLeft(2, '0') + DateTime.Today.Day.ToString().PadLeft(2, '0');
+                        user.Password = Convert.ToHexString(RandomNumberGenerator.GetBytes(8));
                         user.Password = ImsEncryption.ImsPasswordHexEncrypt(user.Password, EncKey);
                         await conn.ExecuteAsync("INSERT INTO UserProfiles (UNAME, EncryptedPwd, EMAIL, Disabled) VALUES (@UserName, @PASSWORD, @EMAIL, @Disabled)", user, tran);
                         await conn.ExecuteAsync("INSERT INTO UserRoles (UNAME, [Role]) VALUES (@UserName, @Role)", user.roles.Select(x => new { UserName = user.username, Role = x.Role }), tran);
@@ -305,7 +305,7 @@ namespace test.Controllers
         {
             try
             {
-                var tempPwd = username + DateTime.Today.Month.ToString().PadLeft(2, '0') + DateTime.Today.Day.ToString().PadLeft(2, '0');
+                var tempPwd = Convert.ToHexString(RandomNumberGenerator.GetBytes(8));
                 using (SqlConnection conn = new SqlConnection(ConnStr))
                 {
                     conn.Open();

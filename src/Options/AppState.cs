@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Options;
 using test.Model;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -17,7 +18,7 @@ namespace test.Options
         private readonly IOptions<JwtIssuerOptions> _options;
         public AppState(IOptions<JwtIssuerOptions> options)
         {
-            users = new Dictionary<string, TokenInfo>();
+            users = new ConcurrentDictionary<string, TokenInfo>();
             _options = options;
         }
 
@@ -33,7 +34,7 @@ namespace test.Options
 
             DateTime IssuedAt = _options.Value.IssuedAt;
 
-            // Dictionary.Add throws ArgumentException if the same token is stored twice.
+            // Add throws ArgumentException if the same token is stored twice.
             users.Add(token, new TokenInfo()
             {
                 user = user,
@@ -83,8 +84,7 @@ namespace test.Options
 
         public void DeleteExpiredUsers()
         {
-            // Compares whole Unix seconds. ToList snapshots the matches, because removing entries
-            // while enumerating the dictionary would throw.
+            // Compares whole Unix seconds. ToList snapshots the matches before they are removed.
             var expiredUsers = users.Where(x => x.Value.expiry < ToUnixEpochDate(DateTime.UtcNow)).ToList();
             if (expiredUsers != null && expiredUsers.Count > 0)
             {
