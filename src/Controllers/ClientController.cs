@@ -401,8 +401,7 @@ LEFT JOIN
 WHERE CSC.ServerId = @ServerId" + filter + @"
 ORDER BY CSC.ServerId OFFSET @offset ROWS FETCH NEXT @maxResultCount ROWS ONLY";
                     var parameters = new { ServerId, offset, maxResultCount, user = User.Identity.Name };
-                    var temp = await conn.QueryAsync<ClientServerCredential>(query, parameters);
-                    var res = temp.ToList();
+                    var res = (await conn.QueryAsync<ClientServerCredential>(query, parameters)).ToList();
                     res.ForEach((x) =>
                     {
                         x.UName = ImsEncryption.ImsPasswordHexDecrypt(x.UserName, EncKey);

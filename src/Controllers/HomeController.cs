@@ -276,7 +276,7 @@ SELECT MinBuildNo FROM AppMinVersion WHERE AppName = @AppName";
                 var userAgent = this.Request.Headers["User-Agent"].ToString();
                 if (!userAgents.Any(x => x.Equals(userAgent, StringComparison.OrdinalIgnoreCase)))
                 {
-                    string result = tokenValidator.Authenticate((string)this.Request.Headers["Authorization"]);
+                    string result = tokenValidator.Authenticate(this.Request.Headers["Authorization"]);
                                       
                     if (!string.IsNullOrEmpty(result))
                     {                        

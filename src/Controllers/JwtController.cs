@@ -66,7 +66,7 @@ namespace test.Controllers
                     var JWTToken = await GenerateJSONWebTokenAsync(user);
                     var response = new { access_token = JWTToken, expires_in = (int)_jwtOptions.ValidFor.TotalSeconds, token_type = "Bearer" };
 
-                    _appState.setUser(JWTToken.ToString(), applicationUser.username, applicationUser.Password, 2, System.DateTime.UtcNow, user);
+                    _appState.setUser(JWTToken, applicationUser.username, applicationUser.Password, 2, System.DateTime.UtcNow, user);
                     return Ok(response);
                 }
 
@@ -81,13 +81,13 @@ namespace test.Controllers
         public async Task<IActionResult> getUserProfile()
         {
             var profile = await getProfileAsync(User.Identity.Name);
-            return profile.status == "ok" ? Ok(profile) : (IActionResult)BadRequest(profile);
+            return profile.status == "ok" ? Ok(profile) : BadRequest(profile);
         }
 
         public async Task<dynamic> getProfileAsync(string username)
         {
 
-            var sql = string.Format(@"SELECT UNAME AS username,email as email, null roles from USERPROFILES WHERE UNAME = @username");
+            var sql = @"SELECT UNAME AS username,email as email, null roles from USERPROFILES WHERE UNAME = @username";
             using (IDbConnection con = new SqlConnection(ConnStr))
             {
                 try
@@ -205,9 +205,9 @@ namespace test.Controllers
         {
             try
             {
-                ConnectingUser u = _appState.checkUser(token);
+                _appState.checkUser(token);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }

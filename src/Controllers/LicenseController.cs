@@ -112,7 +112,7 @@ WHEN NOT MATCHED BY TARGET THEN
                     var parameters = new DynamicParameters(param);
                     parameters.Add("licenseExpiryDate", expiryDateStr);
 
-                    int res = await conn.ExecuteAsync(q, parameters);
+                    await conn.ExecuteAsync(q, parameters);
 
                     return Ok(new { ok = "ok" });
                 }
@@ -142,7 +142,7 @@ WHEN NOT MATCHED BY TARGET THEN
     VALUES (S.ClientId, S.DeviceFingerPrint, S.Pan, S.BranchCode, S.TerminalCode, S.TerminalName, S.Hostname, 1);
 ";
 
-                int res = await conn.ExecuteAsync(q, param);
+                await conn.ExecuteAsync(q, param);
 
                 return Ok(new { ok = "ok" });
             }
@@ -162,7 +162,7 @@ WHEN NOT MATCHED BY TARGET THEN
                 using SqlConnection conn = new(ConnStr);
                 var q = @"UPDATE ClientTerminal SET [Status] = 0 WHERE " + whereCond + " AND DeviceFingerPrint = @deviceFingerPrint";
 
-                int res = await conn.ExecuteAsync(q, param);
+                await conn.ExecuteAsync(q, param);
 
                 return Ok(new { ok = "ok" });
             }

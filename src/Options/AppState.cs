@@ -28,8 +28,6 @@ namespace test.Options
         /// </summary>
         public void setUser(string token, string user, string password, int validfor, DateTime issueAt,User _userProfile)
         {           
-            DateTime Expiration = _options.Value.Expiration;
-
             TimeSpan ValidFor = _options.Value.ValidFor;
 
             DateTime IssuedAt = _options.Value.IssuedAt;
@@ -113,7 +111,6 @@ namespace test.Options
         public TimeSpan validFor { get; set; }
         public User userProfile { get; set; }
 
-        private long _expiry;
         public long startTime => ToUnixEpochDate(issueAt);
         /// <summary>
         /// Recomputed on each read. Issued at 10:00 UTC with 2 hours valid, it gives the epoch

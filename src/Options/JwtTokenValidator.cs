@@ -46,7 +46,7 @@ namespace test.Options
             {
                 try
                 {
-                    ClaimsPrincipal cp = handler.ValidateToken(token, validations, out validatedToken);
+                    handler.ValidateToken(token, validations, out validatedToken);
                 }
                 catch (Exception ex)
                 {
