@@ -27,7 +27,7 @@ namespace test.Controllers
             try
             {
                 dynamic d = JsonConvert.DeserializeObject<object>(value.ToString());
-                using (var _dapper = new SqlConnection(ConnStr))
+                using (var conn = new SqlConnection(ConnStr))
                 {
                     var param = new
                     {
@@ -35,7 +35,7 @@ namespace test.Controllers
                         dateTo = d.ToDate.Value,
                         selectedCompanyACID = d.ACID.Value
                     };
-                    var result = _dapper.Query("NSP_PARTYLEDGER_APP", param, null, true, null, System.Data.CommandType.StoredProcedure);
+                    var result = conn.Query("NSP_PARTYLEDGER_APP", param, null, true, null, System.Data.CommandType.StoredProcedure);
                     return Ok(new { message = "ok", data = result });
                 }
             }
